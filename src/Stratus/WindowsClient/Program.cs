@@ -25,7 +25,11 @@ namespace Stratus.WindowsClient
         [STAThread]
         static int Main(string[] args)
         {
+#if REGULAR
+            return RunAsRegular(args);
+#else
             return RunAsProxy(args);
+#endif
         }
 
         private static int RunShared(IWindowsApplication application, string startString, WindowsOptions options)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Optional;
 using Shared.Cryptography;
-using Shared.Cryptography.Interface.Certificate;
 using Shared.Debug;
 using Shared.Debug.Interfaces;
 using Shared.Client.Config;
@@ -218,11 +217,11 @@ namespace Stratus.WindowsClient.Application
             var uiPipeName = GetUiPipeName(pipeArgs);
 
             var serviceListenerFactories = new PipeServiceListenerFactory(
-                pipeName: uiPipeName, 
-                impersonate: true, 
+                pipeServerName: uiPipeName,
+                quitOnConnectionLost: true, 
                 actionCenter: config.ActionCenter, 
-                description: "pipeServiceListener", 
-                allowUntrustedConnections: false);
+                debugName: "pipeServiceListener", 
+                useLimitedRpc: false);
 
             using (var application = new Shared.Client.App.App(config.LogicFactory, serviceListenerFactories))
             {

@@ -4,7 +4,6 @@ using System.Configuration;
 using System.Threading.Tasks;
 using Optional;
 using Shared.Cryptography;
-using Shared.Cryptography.Interface.Certificate;
 using Shared.Debug;
 using Shared.Debug.Interfaces;
 using Shared.Client.Config;
@@ -252,11 +251,11 @@ namespace Stratus.WindowsClient.Application
             if (!useWebsocket)
             {
                 serviceListenerFactory = new PipeServiceListenerFactory(
-                    pipeName: uiPipeName, 
-                    impersonate: true,
+                    pipeServerName: uiPipeName,
+                    quitOnConnectionLost: true,
                     actionCenter: config.ActionCenter,
-                    description: "pipeServiceListener",
-                    allowUntrustedConnections: false);
+                    debugName: "pipeServiceListener",
+                    useLimitedRpc: false);
             }
             else
             {

@@ -1,7 +1,6 @@
 using System;
 using Shared.Base.Stream.Interfaces;
 using Shared.Communication.JsonRpc;
-using Shared.Communication.JsonRpc.Interfaces;
 using Windows.Shared.Pipe;
 
 namespace Stratus.WindowsClient.Updater {

@@ -10,5 +10,22 @@ namespace Windows.Shared.Shell
         private static extern IntPtr FindWindow(
             string lpClassName,
             string lpWindowName);
+
+        /// <summary>
+        /// Polls for the taskbar window until it exists or the timeout in milliseconds passes.
+        /// </summary>
+        public static bool WaitForTrayLoaded(int timeoutMs)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (FindWindow("Shell_TrayWnd", null) == IntPtr.Zero)
+            {
+                if (watch.ElapsedMilliseconds >= timeoutMs)
+                {
+                    return false;
+                }
+                System.Threading.Thread.Sleep(500);
+            }
+            return true;
+        }
     }
 }

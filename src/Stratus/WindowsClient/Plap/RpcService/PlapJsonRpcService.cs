@@ -4,22 +4,14 @@ using Shared.Service.Configurator.Contracts;
 using Shared.Client;
 using Stratus.WindowsClient.Plap.RpcService.Interfaces;
 using Shared.Service.Configurator.ServiceHandler;
-using Shared.Logger;
 using Shared.Debug;
 using Windows.Shared.Ldap;
 using System.Threading.Tasks;
 using Stratus.WindowsClient.Plap.RpcService.Contracts;
 using System.Collections.Generic;
-using Shared.Service.Configurator.ConnectionHandler;
 using Shared.Client.Tokens;
 using Shared.Service.Configurator.Contracts.Responses;
-using MsgpackRpc = MsgpackConfigurator.Msgpack.Rpc;
-using Windows.Shared.Utils.ConnectionHandler.IpConfig;
-using Shared.Service.Client.ConfigurationHandler;
 using Shared.Service.Interfaces;
-using Windows.Shared.EvsaTix.Os.InformationRegistry;
-using Shared.Service.Client.Configuration;
-using Windows.Shared.EvsaTix.LocalUser;
 
 namespace Stratus.WindowsClient.Plap.RpcService
 {

@@ -1,0 +1,9 @@
+namespace Stratus.WindowsClient.Script
+{
+    /// <summary>
+    /// PowerShell scripts.
+    /// </summary>
+    public class PowerShellScriptExtension : ScriptExtensionHandler
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Stratus.WindowsClient.Script
+{
+    /// <summary>
+    /// VBScript scripts.
+    /// </summary>
+    public class VbScriptExtension : ScriptExtensionHandler
+    {
+    }
+}
