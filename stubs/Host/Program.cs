@@ -20,7 +20,7 @@ if (self is "mstsc" or "ssh")
 {
     var line = $"{self} {string.Join(" ", args)}";
     Console.WriteLine(line);
-    File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "args.txt"), line + Environment.NewLine);
+    File.AppendAllText(Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "args.txt"), line + Environment.NewLine);
     return 0;
 }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Text;
 using Microsoft.Win32;
 using Optional;
 using Shared.Debug;
@@ -12,7 +13,8 @@ namespace Stratus.WindowsClient.SystemInformation.DeviceId
     internal static class DeviceIdSources
     {
         /// <summary>
-        /// The UUID that wmic reports for the computer; none when wmic fails or reports none.
+        /// The UUID that wmic reports for the computer; none when wmic fails or reports none. Redirected,
+        /// wmic writes UTF-16.
         /// </summary>
         public static Option<string> FromWmic()
         {
@@ -20,7 +22,8 @@ namespace Stratus.WindowsClient.SystemInformation.DeviceId
             {
                 using var process = Process.Start(new ProcessStartInfo("wmic", "path Win32_ComputerSystemProduct get UUID")
                 {
-                    UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true
+                    UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true,
+                    StandardOutputEncoding = Encoding.Unicode
                 });
                 var lines = process.StandardOutput.ReadToEnd().Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0);
                 process.WaitForExit();
