@@ -147,7 +147,11 @@ namespace Shared.Client.Service
                     do
                     {
                         result = _socket.ReceiveAsync(new ArraySegment<byte>(buffer), default).GetAwaiter().GetResult();
-                        if (result.MessageType == WebSocketMessageType.Close) return null;
+                        if (result.MessageType == WebSocketMessageType.Close)
+                        {
+                            _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default).GetAwaiter().GetResult();
+                            return null;
+                        }
                         message.Write(buffer, 0, result.Count);
                     } while (!result.EndOfMessage);
                 }

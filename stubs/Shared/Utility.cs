@@ -9,10 +9,15 @@ namespace Shared.Utility
 
         /// <summary>
         /// Deletes the files of the folder, and with recursive those of its subfolders too; the
-        /// folders stay.
+        /// folders stay. A missing folder has nothing to delete.
         /// </summary>
         public static void RemoveFilesInFolder(this string folder, bool recursive)
         {
+            if (!Directory.Exists(folder))
+            {
+                return;
+            }
+
             var option = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             foreach (var file in Directory.GetFiles(folder, "*", option))
             {
