@@ -41,11 +41,11 @@ public class ClientModeTests
         };
         var client = Task.Run(() => new WindowsApplication(new ClientOptions { Websocket = true }).Start(windowsConfig));
 
-        using var socket = new ClientWebSocket();
+        var socket = new ClientWebSocket();
         for (var i = 0; socket.State != WebSocketState.Open; i++)
         {
             try { await socket.ConnectAsync(new Uri("ws://127.0.0.1:29000"), default); }
-            catch (WebSocketException) when (i < 50) { Thread.Sleep(100); }
+            catch (WebSocketException) when (i < 50) { socket = new ClientWebSocket(); Thread.Sleep(100); }
         }
         Assert.Contains("\"ready_state\"", await Receive(socket));
         await socket.SendAsync(Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"get_status\"}"), WebSocketMessageType.Text, true, default);

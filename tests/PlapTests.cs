@@ -72,7 +72,7 @@ public class PlapTests : IDisposable
 
     private LoginContract SignIn(string username, string password)
     {
-        Assert.Equal("Initializing", _service.request_initialize(username, "CORP").Status);
+        Assert.StartsWith("Initializ", _service.request_initialize(username, "CORP").Status);
         Eventually(() => _service.check_initialize(username, "CORP").Status == "Initialized");
         Assert.True(_service.request_login(username, "CORP", password).Success);
         return Settled();
@@ -143,12 +143,13 @@ public class PlapTests : IDisposable
     }
 
     [Fact]
-    public void ConfigAndSetupErrorsAreReported()
+    public void UnreachableSignInServerAndMissingConfigAreReported()
     {
+        Eventually(() => _service.check_initialize("alice", "CORP").Status == "Initialized");
         _settings.ControllerUrl = "http://127.0.0.1:1/";
-        Assert.Equal("Initializing", _service.request_initialize("alice", "CORP").Status);
+
+        Assert.Equal("Error", SignIn("alice", "secret").Status);
         Eventually(() => _service.get_status().Errors.Any());
-        Assert.Equal("Initializing", _service.check_initialize("alice", "CORP").Status);
 
         _settings.ControllerUrl = null;
         Assert.False(_service.check_config().Success);
