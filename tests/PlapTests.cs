@@ -110,6 +110,9 @@ public class PlapTests : IDisposable
 
         Assert.Equal((status, error), (contract.Status, contract.Error));
         Assert.Equal("Disconnected", _service.get_status().Status);
+
+        _settings.Provider = "local";
+        Assert.Equal("Success", SignIn("alice", "secret").Status);
     }
 
     [Fact]

@@ -165,7 +165,11 @@ namespace Shared.Client.Logic
 
         public List<ErrorMessage> GetErrorMessages() => _errors;
 
-        public virtual void SubmitWithLinks(bool rememberCredentials, bool followLinks) => throw new NotSupportedException();
+        /// <summary>
+        /// Submitting an action that is not the sign-in starts the sign-in again.
+        /// </summary>
+        public virtual void SubmitWithLinks(bool rememberCredentials, bool followLinks) =>
+            Logic.ActionCenter.SetPendingAction(new SignInAction(Logic));
 
         public virtual void PlapResponse(IConfiguratorManager configuratorManager) => throw new NotSupportedException();
 
