@@ -45,14 +45,27 @@ public class SigninServer : IDisposable
         {
             while (_listener.IsListening)
             {
+                HttpListenerContext context;
                 try
                 {
-                    Handle(await _listener.GetContextAsync());
+                    context = await _listener.GetContextAsync();
                 }
                 catch (Exception e) when (e is HttpListenerException or ObjectDisposedException)
                 {
                     return;
                 }
+
+                _ = Task.Run(() =>
+                {
+                    try
+                    {
+                        Handle(context);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine($"signin: {e.Message}");
+                    }
+                });
             }
         });
     }

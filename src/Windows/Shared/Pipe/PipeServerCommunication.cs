@@ -25,10 +25,9 @@ namespace Windows.Shared.Pipe
         {
             try
             {
-                if (_serverStream.IsConnected)
-                {
-                    _serverStream.Disconnect();
-                }
+                // A client that closed its end leaves the pipe broken, which reads as not
+                // connected; it still has to be disconnected before the next client can connect.
+                _serverStream.Disconnect();
             }
             catch (System.InvalidOperationException error)
             {
