@@ -113,10 +113,10 @@ namespace Shared.Client.Logic
 
             var uri = new Uri(controllerUrl.TrimEnd('/') + "/" + path);
             using var response = body == null
-                ? Http.GetAsync(uri).Result
-                : Http.PostAsync(uri, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")).Result;
+                ? Http.GetAsync(uri).GetAwaiter().GetResult()
+                : Http.PostAsync(uri, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
             response.EnsureSuccessStatusCode();
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+            return JObject.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         }
 
         private void Apply(JObject answer, string username)

@@ -9,10 +9,7 @@ namespace Shared.Cryptography
     {
         public CertificateManager(string storeName)
         {
-            StoreName = storeName;
         }
-
-        public string StoreName { get; }
     }
 
     /// <summary>

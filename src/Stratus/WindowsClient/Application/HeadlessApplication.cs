@@ -1,27 +1,10 @@
-using System;
 using System.ServiceProcess;
-using Optional;
 using Shared.Client.App;
-using Shared.Client.App.Configuration;
-using Shared.Client.Config;
-using Shared.Client.DeviceClaims.Implementations;
-using Shared.Client.Logic;
 using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Components.Ui;
-using Shared.Cryptography;
-using Shared.Debug;
-using Shared.FIDO2;
-using Stratus.WindowsClient.Application.Interfaces;
-using Stratus.WindowsClient.Script;
-using Stratus.WindowsClient.SettingsManagement;
-using Stratus.WindowsClient.SystemInformation;
-using Stratus.WindowsClient.SystemInformation.DeviceId;
 using Stratus.WindowsClient.Updater;
 using Windows.Shared.Pipe;
 using Windows.Shared.Resources;
 using Windows.Shared.Service;
-using SecureStorage = Stratus.WindowsClient.SettingsManagement.SecureStorage;
-using Settings = Torlavio.Stratus.WindowsClient.Properties.Application;
 
 namespace Stratus.WindowsClient.Application
 {
@@ -29,81 +12,18 @@ namespace Stratus.WindowsClient.Application
     /// Startup variant for the headless service: the client logic runs as a Windows service and
     /// serves its UI on the headless service pipe.
     /// </summary>
-    public class HeadlessApplication : IWindowsApplication
+    public class HeadlessApplication : ServiceApplication
     {
-        private SettingsManager _settingsManager;
-
-        public void SetupLog(LogLevel parsedLogLevel)
+        public HeadlessApplication() : base("headless")
         {
-            _settingsManager = new SettingsManager();
-
-            Log.Level = _settingsManager.LogLevel < parsedLogLevel
-                ? _settingsManager.LogLevel
-                : parsedLogLevel;
-
-            Log.Logger = new CompositeLogger(new FileLog(ProgramPaths.GetLogsPath(ApplicationConstants.Id), "headless"));
         }
 
-        public bool UpgradeRequired()
+        protected override IVersionUpdateLogic CreateVersionUpdateLogic()
         {
-            return Settings.Default.UpgradeRequired;
+            return new WindowsHeadlessVersionUpdateLogic();
         }
 
-        public void PreMigration()
-        {
-            Migrate.PreMigration(MigrateType.System);
-            Settings.Default.Reload();
-        }
-
-        public void PostMigration()
-        {
-            Settings.Default.Reload();
-            Settings.Default.Upgrade();
-            Settings.Default.UpgradeRequired = false;
-            Settings.Default.Save();
-        }
-
-        public WindowsLogicConfiguration CreateConfiguration()
-        {
-            var secureStorage = new SecureStorage(new CertificateManager(ApplicationConstants.CertificateStoreName),
-                new Keychain(ServiceConstants.ServiceKeychainTargetPrefix));
-            var actionCenter = new ActionCenter(new AlwaysAcceptShortcutHandler(), ClientType.Default);
-            var deviceIdRetriever = new RegistryFirstWmicBackup();
-
-            deviceIdRetriever.RetrieveDeviceId().MatchNone(() =>
-            {
-                Log.Error("Device ID not found. Please re-install.");
-                throw new ApplicationException("DeviceId doesn't exist!");
-            });
-
-            var versionUpdateLogic = new WindowsHeadlessVersionUpdateLogic();
-            var config = new AppConfiguration(_settingsManager, secureStorage)
-            {
-                SystemInformationProvider = new SystemInformationProvider(deviceIdRetriever),
-                DemandClaimProvider = new OnDemandClaimProvider(),
-                DeviceScriptHandler = new DeviceScriptHandler(_settingsManager,
-                    new() { new PowerShellScriptExtension(), new VbScriptExtension() }),
-                PlatformTools = new UserPlatformTools(),
-                FIDO2Communication = new FIDO2OverUSBCommunication()
-            };
-            var logicCommunication = new PipeClientFactory(ServiceConstants.VpnPipeName, _settingsManager.TimeoutSettings.ConnectionTimeout);
-
-            return new WindowsLogicConfiguration
-            {
-                VersionUpdateLogic = versionUpdateLogic,
-                ActionCenter = actionCenter,
-                AppConfiguration = config,
-                LogicFactory = new LogicFactory(config, logicCommunication, actionCenter, versionUpdateLogic, ClientType.Default),
-                SecureStorage = secureStorage
-            };
-        }
-
-        public bool CheckUpdateAvailable(IVersionUpdateLogic updateLogic)
-        {
-            return updateLogic.HasPendingVersionUpdate() && updateLogic.StartUpdating();
-        }
-
-        public void Start(WindowsLogicConfiguration windowsConfig)
+        public override void Start(WindowsLogicConfiguration windowsConfig)
         {
             var listenerFactory = new PipeServiceListenerFactory(
                 pipeServerName: ServiceConstants.PipeServiceName,
