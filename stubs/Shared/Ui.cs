@@ -130,12 +130,10 @@ namespace Shared.Client.Logic.Components.Ui
 
         public ActionCenter(AlwaysAcceptShortcutHandler shortcutHandler, ClientType clientType)
         {
-            ClientType = clientType;
         }
 
         public event Action OnPendingConsumerActionsUpdated;
 
-        public ClientType ClientType { get; }
         public ConnectionStatus ConnectionStatus { get; internal set; } = ConnectionStatus.Disconnected;
         public SetupLogic SetupLogic { get; internal set; }
 
