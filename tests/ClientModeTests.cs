@@ -27,6 +27,26 @@ public class ClientModeTests
     }
 
     [Fact]
+    public void ProxyWithoutDeviceIdLogsItAndEnds()
+    {
+        var output = new System.IO.StringWriter();
+        var consoleOut = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            var main = typeof(Stratus.WindowsClient.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "proxy", "--nologtofile", "--logtoconsole" } }));
+        }
+        finally
+        {
+            Console.SetOut(consoleOut);
+        }
+
+        Assert.Contains("[Info] Running as proxy application.", output.ToString());
+        Assert.Contains("[Error] Device ID not found. Please re-install.", output.ToString());
+    }
+
+    [Fact]
     public async Task WebsocketServesTheUiAndTheClientEndsWhenItCloses()
     {
         var actionCenter = new ActionCenter(new AlwaysAcceptShortcutHandler(), ClientType.Default);
