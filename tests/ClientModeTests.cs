@@ -34,8 +34,7 @@ public class ClientModeTests
         Console.SetOut(output);
         try
         {
-            var main = typeof(Stratus.WindowsClient.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "proxy", "--nologtofile", "--logtoconsole" } }));
+            Assert.Equal(0, UtilityTests.Call("Main", (object)new[] { "proxy", "--nologtofile", "--logtoconsole" }));
         }
         finally
         {

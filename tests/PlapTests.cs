@@ -44,11 +44,7 @@ public class PlapTests : IDisposable
 
     public PlapTests()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        _signin = new SigninServer(port, new[] { "local" }, new[] { "alice:secret", "bob:pw:totp", "carol:pw:sms" });
+        _signin = new SigninServer(FreePort(), new[] { "local" }, new[] { "alice:secret", "bob:pw:totp", "carol:pw:sms" });
         _signin.Start();
         _settings.ControllerUrl = _signin.Url;
 
@@ -63,6 +59,14 @@ public class PlapTests : IDisposable
     }
 
     public void Dispose() => _signin.Dispose();
+
+    internal static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        listener.Stop();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
 
     private static void Eventually(Func<bool> condition)
     {

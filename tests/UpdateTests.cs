@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using EvsaTixHost;
 using Shared.Client.Config;
@@ -44,11 +42,7 @@ public class UpdateTests
     [Fact]
     public void ServiceUpdateRefusesASecondTriggerAndIsReadyAgainAfterAFailure()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var server = new SigninServer(port, new[] { "local" }, new string[0], Script("exit 0"));
+        using var server = new SigninServer(PlapTests.FreePort(), new[] { "local" }, new string[0], Script("exit 0"));
         server.Start();
         var updateLogic = new WindowsHeadlessVersionUpdateLogic();
 

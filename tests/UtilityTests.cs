@@ -34,7 +34,7 @@ public class UtilityTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private static object Call(string method, params object[] args) =>
+    internal static object Call(string method, params object[] args) =>
         typeof(Stratus.WindowsClient.Program).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
 
     private string RecordedArgs(string name)
