@@ -64,8 +64,9 @@ public class PlapTests : IDisposable
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
+        return port;
     }
 
     private static void Eventually(Func<bool> condition)
