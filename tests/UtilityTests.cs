@@ -58,6 +58,7 @@ public class UtilityTests : IDisposable
     [InlineData("rdp://desktopheight=i:200&use%20multimon=i:1&use%20multimon=i:0&screen%20mode%20id=i:1", "/h:200 /multimon ")]
     [InlineData("rdp://username=s:bob&full%20address&x=y=z/", "")]
     [InlineData("rdp:/", "")]
+    [InlineData("rdp://desktopwidth=i:abc&desktopheight=i:&full%20address=s:h", "/v:h ")]
     public void RdpUriParserKeepsKnownParametersOnly(string uri, string expected)
     {
         Assert.Equal(expected, RdpUriParser.Parser(uri));

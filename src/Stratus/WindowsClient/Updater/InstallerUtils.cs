@@ -11,7 +11,7 @@ namespace Stratus.WindowsClient.Updater
             exitCode = -1;
             Log.Debug($"Running installer in path {installerPath} with arguments {arguments}");
 
-            var process = new Process {
+            using var process = new Process {
                 StartInfo = new ProcessStartInfo(installerPath) {
                     Arguments = arguments,
                     CreateNoWindow = true,

@@ -8,10 +8,10 @@ namespace Stratus.WindowsClient.Utility
         public static string ConvertToBitmap(string jpeg)
         {
             using var ms = new MemoryStream(Convert.FromBase64String(jpeg));
-            var image = System.Drawing.Image.FromStream(ms);
-            var bmp = new System.Drawing.Bitmap(image);
+            using var image = System.Drawing.Image.FromStream(ms);
+            using var bmp = new System.Drawing.Bitmap(image);
 
-            var ms1 = new MemoryStream();
+            using var ms1 = new MemoryStream();
             bmp.Save(ms1, System.Drawing.Imaging.ImageFormat.Bmp);
             var result = ms1.ToArray();
 

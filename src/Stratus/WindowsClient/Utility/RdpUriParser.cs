@@ -35,7 +35,9 @@ namespace Stratus.WindowsClient.Utility
                     prefixValue = parameter.Substring(
                         parameter.IndexOf(IntegerParameter) + IntegerParameter.Length,
                         parameter.Length - (parameter.IndexOf(IntegerParameter) + IntegerParameter.Length));
-                    var intValue = int.Parse(prefixValue, NumberStyles.Integer);
+                    if (!int.TryParse(prefixValue, NumberStyles.Integer, null, out var intValue)) {
+                        continue;
+                    }
                     isValidParameter = (Parameters[paramPart[0]].MinValue != intValue) || Parameters[paramPart[0]].Always;
                     prefixValue = Parameters[paramPart[0]].Always ? prefixValue : string.Empty;
                 }

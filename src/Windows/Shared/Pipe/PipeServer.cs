@@ -82,8 +82,8 @@ namespace Windows.Shared.Pipe
                                     _pipeServer?.Disconnect();
                                 }
 
-                                // Any exception, including this one, ends the loop below, so one
-                                // rejected user stops the server from accepting further clients.
+                                // A rejected user is logged below and the loop waits for the next
+                                // client; any other exception ends the loop.
                                 throw new SecurityException("User not allowed to connect to pipe");
                             }
 
@@ -92,6 +92,10 @@ namespace Windows.Shared.Pipe
                                     _debugName, firstReadByte);
 
                             OnConnectionOpen?.Invoke(communication);
+                        }
+                        catch (SecurityException error)
+                        {
+                            Log.Warn($"Pipe client rejected in '{_debugName}'. Error: '{error.Message}'");
                         }
                         catch (Exception error)
                         {

@@ -60,9 +60,9 @@ namespace Windows.Shared.Pipe
             if (liveApp == null)
             {
                 octetCommunication.Dispose();
+                return;
             }
 
-            // OnPipeStreamOpen is raised even when the connection was just disposed above.
             if (octetCommunication is PipeCommunication pipeCommunication)
             {
                 OnPipeStreamOpen?.Invoke(pipeCommunication);

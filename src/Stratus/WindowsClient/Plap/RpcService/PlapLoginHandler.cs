@@ -74,6 +74,7 @@ namespace Stratus.WindowsClient.Plap.RpcService {
 
 		public void Dispose() {
 			_stopRunning = true;
+			_actionCenter.OnPendingConsumerActionsUpdated -= ConsumerActionsUpdated;
 		}
 
 		private void CleanState() {
