@@ -40,7 +40,7 @@ public class UtilityTests : IDisposable
     private string RecordedArgs(string name)
     {
         var path = SystemRoot + @"\" + name + ".args";
-        for (var i = 0; i < 50 && !File.Exists(path); i++) Thread.Sleep(100);
+        for (var i = 0; i < 50 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++) Thread.Sleep(100);
         return File.ReadAllText(path).Trim();
     }
 
