@@ -51,15 +51,15 @@ namespace Windows.Shared.Pipe
         {
             try
             {
-                int varBytesRead = _serverStream.Read(buffer, offset, length);
+                int bytesRead = _serverStream.Read(buffer, offset, length);
                 // A zero-byte read means the client closed the pipe, which is treated as a failed
                 // connection rather than end of data.
-                if (varBytesRead == 0)
+                if (bytesRead == 0)
                 {
                     throw new IOException("Connection failed.");
                 }
 
-                return varBytesRead;
+                return bytesRead;
             }
             catch (System.InvalidOperationException)
             {
