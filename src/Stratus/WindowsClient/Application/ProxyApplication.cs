@@ -95,8 +95,8 @@ namespace Stratus.WindowsClient.Application
             // already bound to them will clash.
             var proxyDevice = new ProxyVpnDevice(proxyAutoConfig: proxyAutoConfig,
                 server: "localhost",
-                proxyPort: (ushort)3128,
-                pacPort: (ushort)3198,
+                proxyPort: 3128,
+                pacPort: 3198,
                 connectionAttempts: 10);
 
             // _settingsManager is only set by SetupLog, so SetupLog must run before this method or
