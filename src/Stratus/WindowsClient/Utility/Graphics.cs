@@ -11,9 +11,9 @@ namespace Stratus.WindowsClient.Utility
             using var image = System.Drawing.Image.FromStream(ms);
             using var bmp = new System.Drawing.Bitmap(image);
 
-            using var ms1 = new MemoryStream();
-            bmp.Save(ms1, System.Drawing.Imaging.ImageFormat.Bmp);
-            var result = ms1.ToArray();
+            using var bitmapStream = new MemoryStream();
+            bmp.Save(bitmapStream, System.Drawing.Imaging.ImageFormat.Bmp);
+            var result = bitmapStream.ToArray();
 
             return Convert.ToBase64String(result);
         }
